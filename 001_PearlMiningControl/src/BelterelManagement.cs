@@ -126,8 +126,10 @@ partial class PmcDashboard
         var grid = c as TableLayoutPanel; if (grid == null || dpiGrids.ContainsKey(grid)) return;
         var spec = new GridSpec(); foreach (ColumnStyle style in grid.ColumnStyles) spec.Columns.Add(new ColumnStyle(style.SizeType, style.Width));
         foreach (RowStyle style in grid.RowStyles) spec.Rows.Add(new RowStyle(style.SizeType, style.Height));
-        dpiGrids[grid] = spec; grid.DpiChangedAfterParent += delegate(object s, EventArgs e) { if (PmcDpi.Ready) { dpiTransition = true; dpiSettleTimer.Stop(); dpiSettleTimer.Start(); } };
+        dpiGrids[grid] = spec; if (typeof(Control).GetEvent("DpiChangedAfterParent") != null) WatchGridDpi(grid);
     }
+
+    void WatchGridDpi(TableLayoutPanel grid) { grid.DpiChangedAfterParent += delegate(object s, EventArgs e) { if (PmcDpi.Ready) { dpiTransition = true; dpiSettleTimer.Stop(); dpiSettleTimer.Start(); } }; }
 
     void RestoreGrids()
     {
@@ -170,20 +172,22 @@ partial class PmcDashboard
         dpiSettleTimer.Tick += delegate { dpiSettleTimer.Stop(); try { RefreshDpiLayout(); } finally { dpiTransition = false; } };
         FormClosed += delegate { dpiSettleTimer.Dispose(); };
         Shown += delegate { RefreshDpiLayout(); dpiShown = true; };
-        DpiChanged += delegate(object s, DpiChangedEventArgs e) { dpiTransition = true; e.Cancel = false; dpiSettleTimer.Stop(); dpiSettleTimer.Start(); };
+        if (typeof(Form).GetEvent("DpiChanged") != null) WatchFormDpi();
     }
+
+    void WatchFormDpi() { DpiChanged += delegate(object s, DpiChangedEventArgs e) { dpiTransition = true; e.Cancel = false; dpiSettleTimer.Stop(); dpiSettleTimer.Start(); }; }
 
     void RefreshDpiLayout()
     {
         if (dpiRefreshing) return; dpiRefreshing = true;
-        float scale = DeviceDpi / 96f; PmcDpi.CurrentDpi = DeviceDpi; PmcDpi.Ready = true;
+        float scale = PmcDpi.DeviceDpi(this) / 96f; PmcDpi.CurrentDpi = PmcDpi.DeviceDpi(this); PmcDpi.Ready = true;
         MinimumSize = new System.Drawing.Size(U(900), U(600));
         restoringFonts = true; symmetryBusy = true;
         SuspendLayout();
         try
         {
             if (Math.Abs(scale - appliedDpiScale) > .001f) { float factor = scale / appliedDpiScale; appliedDpiScale = scale; foreach (Control child in Children(this)) child.Scale(new System.Drawing.SizeF(factor, factor)); if (!dpiShown && WindowState == System.Windows.Forms.FormWindowState.Normal) { System.Drawing.Rectangle work = System.Windows.Forms.Screen.FromControl(this).WorkingArea; ClientSize = new System.Drawing.Size(Math.Min((int)Math.Round(ClientSize.Width * factor), Math.Max(U(850), work.Width - U(24))), Math.Min((int)Math.Round(ClientSize.Height * factor), Math.Max(U(540), work.Height - U(24)))); if (StartPosition == System.Windows.Forms.FormStartPosition.CenterScreen) CenterToScreen(); } }
-            PmcDpi.CurrentDpi = DeviceDpi; PmcDpi.Ready = true;
+            PmcDpi.CurrentDpi = PmcDpi.DeviceDpi(this); PmcDpi.Ready = true;
             RestoreDpiFonts();
             foreach (var action in dpiLayouts) action();
             Panel walletTitlePanel = (Panel)walletViewTitle.Parent;

@@ -38,9 +38,9 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
         };
         page.Resize += delegate { layoutSettings(); };
         dpiLayouts.Add(layoutSettings);
-        string[] pages = { "Mining settings", "Prices & electricity", "Power profiles", "Game priority", "App lock", "Diagnostics", "Updates" };
-        string[] titles = { "Payout settings", "Currency & electricity", "Power settings", "Game priority", "App lock", "Diagnostics", "Updates" };
-        string[] details = { "", "", "", "", "", "", "" };
+        string[] pages = { "Mining settings", "Prices & electricity", "Power profiles", "Game priority", "App lock", "Diagnostics", "Updates", "How it works", "Support" };
+        string[] titles = { "Payout settings", "Currency & electricity", "Power settings", "Game priority", "App lock", "Diagnostics", "Updates", "How it works", "Support" };
+        string[] details = { "", "", "", "", "", "", "", "", "" };
         for (int i = 0; i < pages.Length; i++)
         {
             string target = pages[i];
@@ -49,7 +49,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
             grid.Controls.Add(tile);
         }
         layoutGrid();
-        foreach (string target in pages) if (target != "Mining settings")
+        foreach (string target in pages) if (target != "Mining settings" && target != "How it works")
         {
             Panel settingsPage = this.pages[target];
             Button back = Button("‹  Settings", Paper, Green); back.SetBounds(720, 6, 190, 38);
@@ -232,7 +232,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
     void WatchSymmetry(Control root)
     {
         if (root == null || !symmetryWatched.Add(root)) return;
-        double scale = PmcDpi.Ready ? root.DeviceDpi / 96.0 : 1.0;
+        double scale = PmcDpi.Ready ? PmcDpi.DeviceDpi(root) / 96.0 : 1.0;
         CaptureDpiFont(root); CaptureGrid(root);
         preferredWidths[root] = (int)Math.Round(root.Width / scale);
         preferredLefts[root] = (int)Math.Round(root.Left / scale);

@@ -4,13 +4,16 @@ public sealed class PmcPinState{public string Salt,Hash;public int Failures;publ
 public sealed class PmcSessionState{public string Password;public DateTime BootUtc;public ulong Uptime;}
 public sealed class PmcPinService{
     readonly string directory;
-    [DllImport("kernel32.dll", SetLastError = true)] private static extern ulong GetTickCount64();
+    [DllImport("kernel32.dll", SetLastError = true, EntryPoint = "GetTickCount64")] private static extern ulong KernelTickCount64();
+    // Milliseconds since the machine started; kernel32 is Windows only.
+    static ulong GetTickCount64(){if(Environment.OSVersion.Platform==PlatformID.Win32NT)return KernelTickCount64();return (ulong)(double.Parse(File.ReadAllText("/proc/uptime").Split(' ')[0],CultureInfo.InvariantCulture)*1000);}
     readonly JavaScriptSerializer json=new JavaScriptSerializer();
     public PmcPinService(string path){directory=path;}
     string PinPath{get{return Path.Combine(directory,"app-pin.bin");}}
     string SessionPath{get{return Path.Combine(directory,"wallet-session.bin");}}
     public bool Enabled{get{return File.Exists(PinPath);}}
-    void Save(string path,object data){Directory.CreateDirectory(directory);var user=WindowsIdentity.GetCurrent().User;var acl=new DirectorySecurity();acl.SetAccessRuleProtection(true,false);acl.SetOwner(user);acl.AddAccessRule(new FileSystemAccessRule(user,FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));Directory.SetAccessControl(directory,acl);byte[] plain=Encoding.UTF8.GetBytes(json.Serialize(data));try{byte[] secret=ProtectedData.Protect(plain,entropy,DataProtectionScope.CurrentUser);string partial=path+".tmp";File.WriteAllBytes(partial,secret);if(File.Exists(path))File.Replace(partial,path,null);else File.Move(partial,path);}finally{Array.Clear(plain,0,plain.Length);}}
+    void Save(string path,object data){Directory.CreateDirectory(directory);if(Environment.OSVersion.Platform==PlatformID.Win32NT)Protect();byte[] plain=Encoding.UTF8.GetBytes(json.Serialize(data));try{byte[] secret=ProtectedData.Protect(plain,entropy,DataProtectionScope.CurrentUser);string partial=path+".tmp";File.WriteAllBytes(partial,secret);if(File.Exists(path))File.Replace(partial,path,null);else File.Move(partial,path);}finally{Array.Clear(plain,0,plain.Length);}}
+    void Protect(){var user=WindowsIdentity.GetCurrent().User;var acl=new DirectorySecurity();acl.SetAccessRuleProtection(true,false);acl.SetOwner(user);acl.AddAccessRule(new FileSystemAccessRule(user,FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));Directory.SetAccessControl(directory,acl);}
     T Read<T>(string path){byte[] plain=ProtectedData.Unprotect(File.ReadAllBytes(path),entropy,DataProtectionScope.CurrentUser);try{return json.Deserialize<T>(Encoding.UTF8.GetString(plain));}finally{Array.Clear(plain,0,plain.Length);}}
     static byte[] Derive(string pin,byte[] salt){using(var hmac=new Rfc2898DeriveBytes(pin,salt,150000,HashAlgorithmName.SHA256))return hmac.GetBytes(32);}
     public void Set(string pin){if(!Regex.IsMatch(pin??"","^[0-9]{6,12}$"))throw new ArgumentException("Use 6–12 digits for your app PIN.");byte[] salt=new byte[32];using(var random=RandomNumberGenerator.Create())random.GetBytes(salt);Save(PinPath,new PmcPinState{Salt=Convert.ToBase64String(salt),Hash=Convert.ToBase64String(Derive(pin,salt))});ClearSession();}

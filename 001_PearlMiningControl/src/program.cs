@@ -537,7 +537,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
         {
             var fees = await PmcFeeEstimator.RecommendAsync(new Uri(BitcoinApi));
             feeFetched = DateTime.UtcNow;
-            feeNetwork = walletNetwork;
+            feeNetwork = WalletNetworkName;
             feeRates = fees.Rates;
             if (selectedFee > 2) { selectedFee = 1; ChooseFee(1); }
             else

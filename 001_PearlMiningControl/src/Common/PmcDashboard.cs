@@ -31,10 +31,10 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
   PmcKryptexSettingsClient.Validate(payoutSettings, amount, ip);
   if (MessageBox.Show(this, "Set Kryptex’s automatic payout threshold to " + amount.ToString("0.########", CultureInfo.InvariantCulture) + " PRL?", "Save payout amount", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
   payoutSettingsBusy = true; payoutApply.Enabled = false; payoutFeedback.Text = "Saving to Kryptex…";
-  PmcKryptexSettings current = payoutSettings;
+  PmcPayoutSettings current = payoutSettings;
   try
   {
-   await Task.Run(() => new PmcKryptexSettingsClient().ApplyPayoutThreshold(current, amount, ip));
+   await Task.Run(() => new PmcKryptexSettingsClient().Save(current, amount, ip));
    payoutFeedback.Text = "Saved and verified by Kryptex."; payoutIp.Clear(); payoutSettings.Threshold = amount;
    poolClient = new PmcPoolClient(null); lastPoolTick = DateTime.MinValue; RequestPoolProgress();
   }
@@ -100,7 +100,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
   } catch { if(network==WalletNetworkName) feeEstimateCaption.Text="About 45 minutes · live fee estimate unavailable"; }
   finally { feeBusy = false; }
  }
- async void AppUpdateIfNeeded(bool manual)
+ async void CheckAppUpdates(bool manual)
  {
   if(updateBusy)return;
   updateBusy=true; updateCheck.Enabled=false; updateStatus.Text="Checking…"; lastUpdateCheck=DateTime.UtcNow;

@@ -29,7 +29,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
         payoutLimits=PageText(payout,"Load the current Kryptex limits",24,161,830,26,9); payoutLimits.ForeColor=Muted;
         payoutIpLabel=PageText(payout,"Mining rig public IP",24,203,830,27,10); payoutIp.SetBounds(24,241,852,44); payoutIp.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right; payout.Controls.Add(payoutIp);
         payoutApply=Button("Save payout amount",Ink,Color.White); payoutApply.SetBounds(24,306,260,48); payoutApply.Enabled=false; payoutApply.Click+=delegate{ SavePayoutThreshold(); }; payout.Controls.Add(payoutApply);
-        Button load=Button("Refresh",Color.White,Green); load.SetBounds(300,306,150,48); load.Click+=delegate{ RefreshPayoutSettings(); }; payout.Controls.Add(load);
+        Button load=payoutRefresh=Button("Refresh",Color.White,Green); load.SetBounds(300,306,150,48); load.Click+=delegate{ RefreshPayoutSettings(); }; payout.Controls.Add(load);
         Button web=Button("Open Kryptex ↗",Color.White,Green); web.SetBounds(466,306,215,48); web.Click+=delegate{ OpenKryptexSettings(); }; payout.Controls.Add(web);
         payoutFeedback=PageText(payout,"",24,372,852,42,10);
 
@@ -76,7 +76,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
         string address=PayoutAddress; payoutRefresh.Enabled=false; payoutApply.Enabled=false; payoutFeedback.Text="Refreshing task authentication…";
         try{ PmcKryptexPayout refreshed=await KryptexPayoutClient.RefreshAsync(address,S(settings,"PoolUrl"),null,secret,payoutAccount);
             if(payoutRefresh.IsDisposed) return; payoutAccount=refreshed; payoutFeedback.Text="Applying bounded payout settings…";
-            await KryptexPayoutClient.ApplyAsync(address,refreshed.Token,rounded,null,null);
+            await KryptexPayoutClient.ApplyAsync(address,refreshed.Token,rounded,ip,null);
             if(payoutRefresh.IsDisposed) return; payoutFeedback.Text="Payout settings saved."; RefreshPayoutSettings();
         }catch(Exception ex){ if(!payoutRefresh.IsDisposed) payoutFeedback.Text="Could not save payout amount: "+ex.Message; }
         finally{ if(!payoutRefresh.IsDisposed){ payoutRefresh.Enabled=true; payoutApply.Enabled=true; } }
@@ -185,15 +185,6 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
         if(marketClient!=null && pages["Overview"].Visible && (DateTime.UtcNow-lastMarketTick).TotalSeconds>=60) RequestMarketPrice(false);
         if(poolClient!=null && pages["Overview"].Visible && (DateTime.UtcNow-lastPoolTick).TotalSeconds>=60) RequestPoolProgress();
     }
-    private async void RequestPoolProgress()
-    {
-        PmcPoolClient client=poolClient; string url=S(settings,"PoolUrl"); string wallet=BestWatchAddress;
-        if(client==null || DateTime.UtcNow-lastPoolTick<TimeSpan.FromSeconds(45) || string.IsNullOrWhiteSpace(wallet) || !PmcPoolClients.IsTrustedUri(url)) return;
-        lastPoolTick=DateTime.UtcNow; poolRefreshGeneration++; PmcPoolClients.Acceptable=v=>IsKryptexHost(v.Host);
-        try{PmcPoolSnapshot snapshot=await client.LoadAsync(url,wallet).ConfigureAwait(false); if(IsDisposed || poolClient!=client)return; poolSnapshot=snapshot; BeginInvoke(new Action(delegate{RenderPoolProgress();}));}
-        catch(Exception error){if(!IsDisposed && poolClient==client)BeginInvoke(new Action(delegate{ClearPoolProgress();poolStatus.Text=error.Message;}));}
-    }
-
     private void ClearPoolProgress()
     {
         foreach(Label value in poolValues) if(value!=null) value.Text="—";

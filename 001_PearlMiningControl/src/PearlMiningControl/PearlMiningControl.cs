@@ -23,7 +23,6 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame {
     private static readonly string[] FiatCodes = new[] { "GBP","USD","EUR","UAH","PLN","CAD","AUD","CHF","JPY","INR" };
     private static readonly Color Ink = Color.FromArgb(17,29,25), Green = Color.FromArgb(0,116,74), Mint = Color.FromArgb(201,242,222), Paper = Color.FromArgb(245,248,246), Muted = Color.FromArgb(100,115,107), Line = Color.FromArgb(222,231,226), Amber = Color.FromArgb(194,133,58);
     private static readonly string[] LauncherIds = { "Steam","Epic","GOG","Xbox","EA","Ubisoft","Battle.net","Riot","Rockstar","Amazon","itch.io" };
-    private bool walletLayoutReady;
 
     private void SaveMarketKey() {
         if (!RequireAppPin(false)) return;
@@ -142,7 +141,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame {
             PerformLayout();
             if (windowBar != null) windowBar.Arrange();
             RefreshSymmetry();
-            RedrawWindow(Handle, IntPtr.Zero, IntPtr.Zero, RDW_INVALIDATE | RDW_ERASE | RDW_ALLCHILDREN | RDW_UPDATENOW | RDW_FRAME);
+            try { RedrawWindow(Handle, IntPtr.Zero, IntPtr.Zero, RDW_INVALIDATE | RDW_ERASE | RDW_ALLCHILDREN | RDW_UPDATENOW | RDW_FRAME); } catch (DllNotFoundException) { Invalidate(true); }
         }));
     }
     private void BuildWindowChrome() {
@@ -196,13 +195,13 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame {
     private void IncreasePayoutAmount(object s, EventArgs e) {
         payoutAmount.Value = Math.Min(payoutAmount.Maximum, payoutAmount.Value + 1);
     }
-    private void StopWallet() {
+    private void CloseWallet() {
         wallet.Stop();
     }
     private object ListRecentTransactions() {
         return LocalWallet().Call("listtransactions", new object[] { null, 50, 0 });
     }
-    private void StopRunningWallet() {
+    private void ReleaseWalletForReset() {
         wallet.Stop();
     }
 

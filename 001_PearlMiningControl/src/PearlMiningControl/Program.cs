@@ -68,7 +68,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
         foreach (KeyValuePair<string, Panel> page in pages) page.Value.Visible = page.Key == "Wallet";
         ShowWalletView("Wallets");
     }
-    private async void MarketTick(bool force=false)
+    private async void RequestMarketPrice(bool force=false)
     {
         if (marketBusy || marketClient == null) return;
         marketBusy = true; lastMarketTick = DateTime.UtcNow;
@@ -89,7 +89,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
         if (appPin != null) appPin.ClearSession();
         walletMessage.Text = "Wallet password changed. Older backup files still use their original password.";
     }
-    private async void ResetLocalWalletAsync()
+    private async void ResetForgottenWallet()
     {
         if (walletBusy) { walletLockFeedback.Text = "Wait for the current wallet operation to finish."; return; }
         using (PmcWalletResetDialog dialog = new PmcWalletResetDialog())

@@ -64,6 +64,17 @@ public partial class PmcDashboard : Form {
     private bool ProcessExists(int id) { foreach (Process p in Process.GetProcesses()) { bool ours = p.Id == id; p.Dispose(); if (ours) return true; } return false; }
     private void LoadSettings() { settings = File.Exists(SettingsFile) ? ReadJson(SettingsFile) : new Dictionary<string, object>(); }
     public PmcDashboard() {
+        root = AppDomain.CurrentDomain.BaseDirectory;
+        pageHost = new Panel(); timer = new Timer(); dpiSettleTimer = new Timer { Interval = 250 }; updateTimer = new Timer { Interval = 60000 };
+        currencyChoice = new ModernComboBox { DropDownStyle = ComboBoxStyle.DropDownList }; range = new ModernComboBox(); poolChoice = new ModernComboBox { DropDownStyle = ComboBoxStyle.DropDownList }; walletNetwork = new ModernComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        profileSlot = new ModernComboBox(); gameProfileSlot = new ModernComboBox(); overviewProfileSlot = new ModernComboBox(); priorityChoice = new ModernComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        electricityRate = new NumericUpDown(); measuredWatts = new NumericUpDown(); payoutAmount = new NumericUpDown { DecimalPlaces = 8, Maximum = 100000000 }; sendAmount = new NumericUpDown(); sendFee = new NumericUpDown(); priceRefreshMinutes = new NumericUpDown { Minimum = 1, Maximum = 1440 };
+        gpuLimit = new NumericUpDown(); cpuLimit = new NumericUpDown(); displayMinutes = new NumericUpDown(); sleepMinutes = new NumericUpDown(); pauseTemp = new NumericUpDown(); resumeTemp = new NumericUpDown(); resumeDelay = new NumericUpDown();
+        useMeasuredPower = new PmcToggle(); enableElectricity = new PmcToggle(); preventSleep = new PmcToggle(); keepDisplay = new PmcToggle(); disableSaver = new PmcToggle(); automaticUpdates = new PmcToggle();
+        miningAddress = new TextBox(); pool = new TextBox(); payoutIp = new TextBox(); profileName = new TextBox { MaxLength = 40 }; receiveAddress = new TextBox(); sendRecipient = new TextBox(); marketKeyInput = new TextBox(); walletPinInput = new TextBox { UseSystemPasswordChar = true, Tag = "HideAll" };
+        diagnostics = new RichTextBox(); launcherList = new CheckedListBox(); pauseGames = new ListBox(); excludeGames = new ListBox(); customFolders = new ListBox(); discoveredLibraries = new ListBox();
+        receiveQr = new PictureBox(); receiveDisplay = new PmcAddressDisplay(); walletHomeAddress = new PmcAddressDisplay(); walletHistory = new DataGridView(); walletBody = new Panel(); walletActivity = new Panel();
+        launchError = pendingProfileRequest = feeNetwork = historyFragment = ""; feeRates = new[] { 0.0001M, 0.00005M, 0.00001M };
         DoubleBuffered = true;
         SetStyle(ControlStyles.ResizeRedraw, true);
         LoadSettings();
@@ -140,6 +151,8 @@ public partial class PmcDashboard : Form {
         BuildAppAccess();
         BuildPriceSettings();
         BuildUpdateSettings();
+        BuildHowToGuide();
+        BuildSupport();
         BuildSettingsHub();
         BuildWalletLockScreen();
         SimplifyMenus();

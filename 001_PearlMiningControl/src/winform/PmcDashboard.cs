@@ -189,8 +189,8 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame {
     private void ShowFirstRun(){
         var engine=LocalWallet();
         var names=new List<string>();foreach(MiningProfile profile in profileStore.Profiles)names.Add(profile.Name);
-        Func<bool,string,string,Task<string>> setup=async delegate(bool create,string name,string entry){
-            return await Task.Run(delegate{return create?engine.Create(name,entry):engine.Import(name,entry);});
+        Func<bool,string,string,Task<string>> setup=async delegate(bool restore,string name,string entry){
+            return await Task.Run(delegate{return restore?engine.Import(name,entry):engine.Create(name,entry);});
         };
         Func<Task> sync=delegate{return Task.Run(delegate{SyncOrThrow();});};
         Action<string,decimal?,int> choose=delegate(string currency,decimal? rate,int mode){

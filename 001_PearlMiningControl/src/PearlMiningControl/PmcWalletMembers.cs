@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+public sealed class WalletEntry
+{
+    public string Type, Amount, AssetName, Fee, FeeMethod, Status, DateText, Block, Txid, SortKey;
+    public decimal AssetAmount;
+    public bool HasCovertPreview;
+}
+
+public partial class PmcDashboard
+{
+    private readonly List<WalletEntry> walletEntries = new List<WalletEntry>();
+    private bool restoreDashboardMenus;
+    private object covertAgreement;
+    private Button copyAddressButton, payoutRefresh;
+    private PmcKryptexPayout payoutAccount;
+
+    string BitcoinApi { get { return WalletNetworkName == "mainnet" ? "https://blockbook.pearlresearch.ai/" : "https://blockbook.testnet.pearlresearch.ai/"; } }
+    string WalletDatFile { get { return Path.Combine(SelectedWalletRoot, WalletNetworkName, "wallet.db"); } }
+    string NetworkDisplayName { get { return WalletNetworkName == "mainnet" ? "Pearl Mainnet" : "Pearl Testnet 2"; } }
+    bool Online { get { return wallet != null && wallet.Running; } }
+    bool ShieldBalances { get { return WalletPrivacyLocked; } }
+    decimal marketPrice { get { return WalletNetworkName == "mainnet" ? SelectedPearlPrice ?? 0 : 0; } }
+    string ShowFiat { get { return "Pearl price"; } }
+    string WalletSymbol { get { return "in"; } }
+    string FiatCurrency { get { return marketPrice.ToString("0.########", CultureInfo.InvariantCulture); } }
+
+    static string Shade(string text) { return "Open to reveal"; }
+    static string VisibleAddress(string address) { return (address ?? "").Trim(); }
+    static string Loading(string text) { return text + "…"; }
+
+    void Change(bool online)
+    {
+        walletSynced = online;
+        confirmedSpendable = online && wallet.Overview != null ? (decimal?)wallet.Overview.Confirmed : null;
+        confirmedInputs = online && wallet.Overview != null ? Math.Max(1, wallet.Overview.Inputs) : 1;
+        walletSync.Text = online ? "Local wallet open" : "Local wallet closed";
+        lastWalletRead = DateTime.UtcNow;
+        UpdateSendControls();
+    }
+
+    void SetHomeBalanceVisibility()
+    {
+        bool hidden = walletBalance.Text == "Open to reveal";
+        walletFiat.Visible = !hidden; walletHomeAddress.Visible = !hidden;
+    }
+
+    void SetWalletBusy(bool busy)
+    {
+        walletBusy = busy; walletNetwork.Enabled = !busy;
+        foreach (Button button in walletButtons) button.Enabled = !busy;
+        UpdateSendControls();
+    }
+
+    void SetWalletLocked(bool locked) { walletActions.Enabled = !locked; }
+
+    void SetAppUnlocked(bool unlocked)
+    {
+        pinAccessUntil = unlocked ? DateTime.MaxValue : DateTime.MinValue;
+        UpdatePinStatus();
+        if (unlocked) ShowPage("Wallet");
+    }
+
+    void SyncOrThrow()
+    {
+        if (!LocalWallet().Exists) throw new InvalidOperationException("The wallet was not saved. Try again.");
+        LocalWallet().Call("getwalletinfo");
+    }
+
+    string FriendlyWalletError(Exception error)
+    {
+        var rpc = error as WalletRpcException;
+        if (rpc != null && rpc.Code == -14) return "The wallet password is incorrect.";
+        return error.Message;
+    }
+
+    void ChangeLocalWalletPassword()
+    {
+        if (!RequireAppPin(false) || walletBusy) return;
+        string current = RequireWalletPassword("Enter the current wallet password.");
+        if (current == null) return;
+        string replacement = null;
+        using (var prompt = new PmcAccessDialog("New wallet password", "Choose a new wallet password of at least 12 characters.", false, delegate(string value) { if (value.Length < 12) throw new ArgumentException("Use at least 12 characters."); replacement = value; return true; }))
+            if (prompt.ShowDialog(this) != DialogResult.OK) return;
+        RunWalletOperation(() => ChangeWalletPasswordAsync(current, replacement));
+    }
+
+    async Task<object> Json(string path)
+    {
+        string url = ExplorerRoot + "api/" + path + (path.Contains("?") ? "&" : "?") + NetworkQuery.Substring(1);
+        var reply = await Task.Run(delegate { var request = (HttpWebRequest)WebRequest.Create(url); request.AllowAutoRedirect = false; request.Timeout = request.ReadWriteTimeout = 15000; using (var response = request.GetResponse()) return PmcWalletNet.ReadDictionary(response); });
+        lastExplorerRead = DateTime.UtcNow;
+        return reply.ContainsKey("data") ? reply["data"] : null;
+    }
+
+    static string BalanceText(object balance)
+    {
+        var data = balance as Dictionary<string, object>;
+        if (data == null || !data.ContainsKey("balance")) return "Explorer balance unavailable.";
+        return "Explorer balance: " + Atoms(data["balance"]).ToString("0.########", CultureInfo.InvariantCulture) + " PRL";
+    }
+
+    static string EntryAge(object value)
+    {
+        DateTime time; double seconds;
+        string text = Convert.ToString(value, CultureInfo.InvariantCulture);
+        if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out seconds)) time = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(seconds);
+        else if (!DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out time)) return "";
+        TimeSpan age = DateTime.UtcNow - time;
+        return age.TotalMinutes < 1 ? "Just now" : age.TotalHours < 1 ? (int)age.TotalMinutes + " min ago" : age.TotalDays < 1 ? (int)age.TotalHours + " h ago" : time.ToLocalTime().ToString("dd MMM yyyy");
+    }
+
+    static string WalletEntryStatus(string blockHeight)
+    {
+        long height;
+        return long.TryParse(blockHeight, out height) && height > 0 ? "Confirmed · block " + height : "Pending";
+    }
+
+    void LoadWalletInbox()
+    {
+        walletEntries.Sort((a, b) => string.CompareOrdinal(b.SortKey, a.SortKey));
+        walletHistory.Rows.Clear();
+        foreach (WalletEntry entry in walletEntries) walletHistory.Rows.Add(entry.DateText, entry.Amount, entry.Status, entry.Txid, "View");
+        activityPage = 0;
+    }
+
+    void FillExplorerControls() { activityExplorer.Enabled = ValidWatchAddress(receiveAddress.Text); }
+}

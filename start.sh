@@ -1,0 +1,9 @@
+#!/usr/bin/env bash
+# Builds Belterel and starts it with the stand-ins of stubs/ (see README). Under Xvfb when there is no display.
+set -eu
+cd "$(dirname "$0")"
+dotnet build 001_PearlMiningControl/PearlMiningControl.csproj -nologo -v q
+app=001_PearlMiningControl/bin/Debug/net48
+export PATH="$PWD/stubs/bin:$PATH"
+if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a -s "-screen 0 1400x1000x24" mono "$app/Pearl Mining Control.exe"; fi
+exec mono "$app/Pearl Mining Control.exe"

@@ -118,7 +118,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
             foreach (Title title in Titles)
             {
                 var size = TextRenderer.MeasureText(title.Text, title.Font ?? Font);
-                TextRenderer.DrawText(g, title.Text, title.Font ?? Font, new Rectangle(plot.X, title.Docking == Docking.Top ? plot.Y : plot.Bottom - size.Height, plot.Width, size.Height), title.ForeColor, TextFormatFlags.HorizontalCenter);
+                TextRenderer.DrawText(g, title.Text, title.Font ?? Font, new Rectangle(plot.X, title.Docking == Docking.Top ? plot.Y : plot.Bottom - size.Height, plot.Width, size.Height), title.ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix);
                 if (title.Docking == Docking.Top) plot.Y += size.Height; plot.Height -= size.Height;
             }
             if (Legends.Count > 0)

@@ -76,7 +76,7 @@ public sealed class PmcWalletEngine : IPmcWalletRpc, IDisposable
             if (error.Response == null) throw new InvalidOperationException("The Pearl wallet program is not answering.");
             using (var reader = new StreamReader(error.Response.GetResponseStream())) text = reader.ReadToEnd();
         }
-        var reply = json.Deserialize<Dictionary<string, object>>(text);
+        var reply = (Dictionary<string, object>)json.DeserializeObject(text);
         var fault = reply.ContainsKey("error") ? reply["error"] as Dictionary<string, object> : null;
         if (fault != null) throw new WalletRpcException(Convert.ToInt32(fault["code"], CultureInfo.InvariantCulture), Convert.ToString(fault["message"], CultureInfo.InvariantCulture));
         return reply.ContainsKey("result") ? reply["result"] : null;
@@ -110,14 +110,14 @@ public sealed class PmcWalletEngine : IPmcWalletRpc, IDisposable
     public Task CreateAsync(string password) { return Task.Run(delegate { Create(password, ""); }); }
     public Task RestoreAsync(string password, string seed) { return Task.Run(delegate { Import(password, seed); }); }
 
-    public Task OpenAsync(string password) { return Task.Run(delegate { Call("walletpassphrase", password, 0); unlocked = true; }); }
+    public Task OpenAsync(string password) { return Task.Run(delegate { UnlockPassword(password); }); }
 
     public Task VerifyPasswordAsync(string password)
     {
         return Task.Run(delegate { if (password == null) Call("getwalletinfo"); else PmcWalletPasswordCheck.Verify(this, password); });
     }
 
-    public void UnlockPassword(string password) { PmcWalletPasswordCheck.Verify(this, password); }
+    public void UnlockPassword(string password) { Call("walletpassphrase", password, 0); unlocked = true; }
 
     public Task<PmcWalletOverview> OverviewAsync()
     {

@@ -34,6 +34,7 @@ public partial class PmcDashboard
     static string Shade(string text) { return "Open to reveal"; }
     static string VisibleAddress(string address) { return (address ?? "").Trim(); }
     static string Loading(string text) { return text + "…"; }
+    static string Prl(decimal amount) { return amount.ToString("0.########", CultureInfo.InvariantCulture) + " PRL"; }
 
     void Change(bool online)
     {
@@ -41,6 +42,7 @@ public partial class PmcDashboard
         confirmedSpendable = online && wallet.Overview != null ? (decimal?)wallet.Overview.Confirmed : null;
         confirmedInputs = online && wallet.Overview != null ? Math.Max(1, wallet.Overview.Inputs) : 1;
         walletSync.Text = online ? "Local wallet open" : "Local wallet closed";
+        if (online && wallet.Overview != null) SetWalletDisplayBalance(wallet.Overview.Balance);
         lastWalletRead = DateTime.UtcNow;
         UpdateSendControls();
     }
@@ -65,6 +67,7 @@ public partial class PmcDashboard
         pinAccessUntil = unlocked ? DateTime.MaxValue : DateTime.MinValue;
         UpdatePinStatus();
         if (unlocked) ShowPage("Wallet");
+        if (Online) WalletWork(() => LoadLocalWalletView(false));
     }
 
     void SyncOrThrow()

@@ -67,7 +67,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame {
     }
     private void FitFooter(Panel page,Control action,Label feedback){
         action.Anchor=AnchorStyles.Bottom|AnchorStyles.Left;feedback.Anchor=AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right;
-        feedback.Text="";feedback.Height=40;
+        feedback.Text="";feedback.Height=40;feedback.BringToFront();
         Action layout=delegate{action.Top=page.ClientSize.Height-U(58);action.Height=U(46);feedback.SetBounds(0,page.ClientSize.Height-U(110),Math.Max(U(700),page.ClientSize.Width-U(20)),U(40));};
         page.Resize+=delegate{layout();};dpiLayouts.Add(layout);layout();
     }

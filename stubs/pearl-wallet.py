@@ -69,7 +69,7 @@ def add_transaction(network, sender, recipient, atoms, fee):
 
 class Wallet:
     def __init__(self, datadir, network):
-        self.network, self.path, self.seed = network, os.path.join(datadir, network, "wallet.db"), None
+        self.network, self.path, self.seed, self.until = network, os.path.join(datadir, network, "wallet.db"), None, None
 
     def read(self):
         if not os.path.exists(self.path):
@@ -132,7 +132,7 @@ class Wallet:
             return {}
         data = self.read()
         if method == "walletpassphrase":
-            self.seed = self.decrypt(data, params[0])
+            self.seed, self.until = self.decrypt(data, params[0]), time.time() + float(params[1]) if len(params) > 1 and float(params[1]) > 0 else None
             return None
         if method == "walletlock":
             self.seed = None
@@ -152,6 +152,8 @@ class Wallet:
         if method == "backupwallet":
             shutil.copyfile(self.path, params[0])
             return None
+        if self.until is not None and time.time() > self.until:
+            self.seed = None
         if self.seed is None:
             raise RpcError(-13, "Error: Please enter the wallet passphrase with walletpassphrase first.")
         if method == "getnewaddress":

@@ -39,8 +39,7 @@ public class MiningTests
     [Fact]
     public void StartRunsTheControllerAndStopReturnsToStopped()
     {
-        string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/bin"));
-        Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Dashboard.Stubs, "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         using (var dashboard = new Dashboard())
         {
             dashboard.Call("SaveProfileFile");
@@ -147,8 +146,7 @@ public class MiningTests
     [Fact]
     public void LibraryScanListsFoundLocationsAndExcludeAddsOne()
     {
-        string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/bin"));
-        Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Dashboard.Stubs, "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         using (var dashboard = new Dashboard())
         {
             string library = Path.Combine(dashboard.Root, "Games"); Directory.CreateDirectory(Path.Combine(library, "Space Game"));

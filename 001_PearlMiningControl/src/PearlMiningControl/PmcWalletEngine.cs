@@ -79,6 +79,7 @@ public sealed class PmcWalletEngine : IPmcWalletRpc, IDisposable
         var reply = (Dictionary<string, object>)json.DeserializeObject(text);
         var fault = reply.ContainsKey("error") ? reply["error"] as Dictionary<string, object> : null;
         if (fault != null) throw new WalletRpcException(Convert.ToInt32(fault["code"], CultureInfo.InvariantCulture), Convert.ToString(fault["message"], CultureInfo.InvariantCulture));
+        if (method == "walletlock") unlocked = false;
         return reply.ContainsKey("result") ? reply["result"] : null;
     }
 

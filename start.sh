@@ -6,5 +6,6 @@ dotnet build 001_PearlMiningControl/PearlMiningControl.csproj -nologo -v q
 app=001_PearlMiningControl/bin/Debug/net48
 export PATH="$PWD/stubs/bin:$PATH"
 ln -sf "$PWD/stubs/pearl-wallet.py" "$app/pearl-wallet.exe"
+if [ "$(id -u)" = 0 ]; then bash stubs/web/setup.sh; else echo "Run as root once for the web-service stand-in (stubs/web/setup.sh)."; fi
 if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a -s "-screen 0 1400x1000x24" mono "$app/Pearl Mining Control.exe"; fi
 exec mono "$app/Pearl Mining Control.exe"

@@ -139,7 +139,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
             return kryptex(method, url.path, body)
         if host.startswith("blockbook.") and url.path.startswith("/api/v1/estimatefee/"):
             fees = load("fees.json")["testnet2" if ".testnet." in host else "mainnet"]
-            return 200, {"result": str(fees.get(url.path.rsplit("/", 1)[1], -1))}
+            return 200, {"result": "%.8f" % fees.get(url.path.rsplit("/", 1)[1], -1)}
         if host == "explorer.pearlresearch.ai":
             return explorer(url.path, query)
         if host == "pro-api.coinmarketcap.com" and url.path == "/v1/cryptocurrency/quotes/latest":

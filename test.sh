@@ -5,9 +5,11 @@ cd "$(dirname "$0")"
 dotnet build Belterel.sln -nologo -v q
 export XDG_DATA_HOME="$(mktemp -d)" XDG_CONFIG_HOME="$(mktemp -d)"
 runner="$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3" -name xunit.console.exe -path '*net472*' | head -n 1)"
+log="$(mktemp)"
 set +e
-xvfb-run -a mono "$runner" tests/Belterel.Tests/bin/Debug/net48/Belterel.Tests.dll -parallel none | tee /tmp/belterel-tests.log
-status=${PIPESTATUS[0]}
+xvfb-run -a mono "$runner" tests/Belterel.Tests/bin/Debug/net48/Belterel.Tests.dll -parallel none > "$log" 2>&1
+status=$?
 set -e
-awk '/Total:/{gsub(",","");for(i=1;i<=NF;i++){if($i=="Total:")t=$(i+1);if($i=="Failed:")f=$(i+1);if($i=="Errors:")e=$(i+1)}} END{print "tests: " t-f-e " passed, " f+e " failed"}' /tmp/belterel-tests.log
+cat "$log"
+awk '/Total:/{gsub(",","");for(i=1;i<=NF;i++){if($i=="Total:")t=$(i+1);if($i=="Failed:")f=$(i+1);if($i=="Errors:")e=$(i+1)}} END{print "tests: " t-f-e " passed, " f+e " failed"}' "$log"
 exit $status

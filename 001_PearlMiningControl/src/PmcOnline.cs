@@ -111,9 +111,11 @@ public sealed class PmcKryptexPayout { public double Limit, Minimum, Maximum, St
 // Kryptex payout limits and threshold, read and saved through PmcKryptexSettingsClient.
 public static class KryptexPayoutClient
 {
+    public static Func<string, string, string, Dictionary<string, object>> Transport;
+
     private static PmcKryptexPayout Read(string address)
     {
-        var settings = new PmcKryptexSettingsClient().Read(address);
+        var settings = new PmcKryptexSettingsClient(Transport).Read(address);
         return new PmcKryptexPayout { Limit = (double)settings.Threshold, Minimum = (double)settings.Minimum, Maximum = (double)settings.Maximum, Step = 0.00000001, IpAddress = settings.IpHint, Token = settings.Worker };
     }
 
@@ -129,7 +131,7 @@ public static class KryptexPayoutClient
     {
         return Task.Run(delegate
         {
-            var client = new PmcKryptexSettingsClient();
+            var client = new PmcKryptexSettingsClient(Transport);
             client.Save(client.Read(address), decimal.Round((decimal)amount, 8), ip);
         });
     }

@@ -211,4 +211,30 @@ public class WalletTests
             Assert.True(Directory.GetDirectories(Path.Combine(Path.GetDirectoryName(PmcWalletCatalog.BaseDirectory), "WalletArchive")).Length == 1);
         }
     }
+
+    [Fact]
+    public void CameraScanFillsRecipientAndAmountRefusesTheOtherNetworkAndSaysWhenThereIsNoCamera()
+    {
+        using (var dashboard = new Dashboard())
+        {
+            string camera = Path.Combine(dashboard.Root, "camera"); Directory.CreateDirectory(camera);
+            Environment.SetEnvironmentVariable("BELTEREL_CAMERA_DIR", camera);
+            using (var image = PmcQrTools.Generate("pearl:prl1qcamerarecipient00000000000000000001?amount=1.5", "none.png")) image.Save(Path.Combine(camera, "frame.png"));
+            Dashboard.Answer<PmcCameraQrDialog>(form => Press(form, "Start camera"));
+            dashboard.Call("ScanQrCamera");
+            Assert.Equal("prl1qcamerarecipient00000000000000000001", dashboard.Get<TextBox>("sendRecipient").Text);
+            Assert.Equal(1.5m, dashboard.Get<NumericUpDown>("sendAmount").Value);
+            using (var image = PmcQrTools.Generate("pearl:tprl1qtestnetrecipient0000000000000000001", "none.png")) image.Save(Path.Combine(camera, "frame.png"));
+            Dashboard.Answer<PmcCameraQrDialog>(form => Press(form, "Start camera"));
+            Dashboard.Answer<Form>(form => form.Text == "Scan QR" && Press(form, "OK"));
+            dashboard.Call("ScanQrCamera");
+            Assert.Equal("prl1qcamerarecipient00000000000000000001", dashboard.Get<TextBox>("sendRecipient").Text);
+            Environment.SetEnvironmentVariable("BELTEREL_CAMERA_DIR", null);
+            using (var dialog = new PmcCameraQrDialog())
+            {
+                Assert.Contains(Dashboard.All(dialog).OfType<Label>(), l => l.Text == "No camera found. Upload a QR image instead.");
+                Assert.False(Dashboard.All(dialog).OfType<Button>().First(b => b.Text == "Start camera").Enabled);
+            }
+        }
+    }
 }

@@ -174,6 +174,16 @@ public class WalletTests
             Assert.True(dashboard.Get<Panel>("walletLockOverlay").Visible);
             Unlock(dashboard, "123456");
             Assert.Equal("Wallet", dashboard.VisiblePage);
+            dashboard.Call("LockLocalWallet");
+            Assert.True(Dashboard.Wait(() => !dashboard.Get<PmcWalletEngine>("wallet").Running));
+            Dashboard.Answer<WalletOpenDialog>(form => { Control<TextBox>(form).Text = Password; return Press(form, "Open wallet"); });
+            dashboard.Call("OpenLocalWallet");
+            Assert.True(Dashboard.Wait(() => pin.HasWalletSession));
+            Dashboard.Answer<PmcAccessDialog>(form => { Control<TextBox>(form).Text = "123456"; return Press(form, "Continue"); });
+            dashboard.Click("Settings");
+            dashboard.Click(dashboard.Pages["Settings"], "App lock");
+            dashboard.Click(dashboard.Pages["App lock"], "Forget wallet session");
+            Assert.False(pin.HasWalletSession);
             string wallets = dashboard.Call("get_SelectedWalletRoot").ToString();
             Dashboard.Answer<PmcWalletResetDialog>(form => { Control<PmcToggle>(form).Checked = true; return Press(form, "Reset"); });
             dashboard.Call("ResetForgottenWallet");

@@ -240,7 +240,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame {
             bool pinUnlocked=!passwordUnlock&&await Task.Run(delegate{return appPin!=null&&appPin.Enabled&&appPin.Verify(walletPinInput.Text);});
             if(pinUnlocked){SetAppUnlocked(true);walletLockOverlay.Dispose();return;}
             if(passwordUnlock||appPin==null||!appPin.Enabled){
-                await Task.Run(delegate{LocalWallet().UnlockPassword(walletPinInput.Text);});
+                await Task.Run(delegate{LocalWallet().UnlockPassword(walletPinInput.Text);appPin.RememberWallet(walletPinInput.Text);});
                 SetAppUnlocked(true);walletLockOverlay.Dispose();
             } else walletLockFeedback.Text="The PIN did not match. Try the wallet password if you do not remember it.";
         } catch(Exception ex){walletLockFeedback.Text=FriendlyWalletError(ex);}

@@ -199,10 +199,13 @@ public class WalletTests
         {
             Opened(dashboard);
             Dashboard.Answer<WalletSetupDialog>(form => { foreach (var box in Dashboard.All(form).OfType<TextBox>().Where(t => t.Visible)) box.Text = Password; return Press(form, "Create"); });
+            string phrase = null;
+            Dashboard.Answer<WalletRecoveryDialog>(form => { phrase = Control<TextBox>(form).Text; Control<PmcToggle>(form).Checked = true; return Press(form, "Continue"); });
             dashboard.Call("CreateAdditionalWallet", false);
             var catalog = dashboard.Get<PmcWalletCatalog>("walletCatalog");
-            Assert.True(Dashboard.Wait(() => catalog.Wallets.Count == 2 && dashboard.Get<PmcWalletEngine>("wallet").Exists));
+            Assert.True(Dashboard.Wait(() => phrase != null && catalog.Wallets.Count == 2 && dashboard.Get<PmcWalletEngine>("wallet").Exists));
             var added = catalog.Wallets[1];
+            Assert.Equal(16, phrase.Split(' ').Length);
             Assert.Equal(added.Id, catalog.Selected["mainnet"]);
             string backup = Path.Combine(dashboard.Root, "backup.db");
             dashboard.Get<PmcWalletEngine>("wallet").ExportBackupAsync(backup).Wait();

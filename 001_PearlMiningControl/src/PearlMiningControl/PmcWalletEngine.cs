@@ -108,7 +108,7 @@ public sealed class PmcWalletEngine : IPmcWalletRpc, IDisposable
         return "";
     }
 
-    public Task CreateAsync(string password) { return Task.Run(delegate { Create(password, ""); }); }
+    public Task<string> CreateAsync(string password) { return Task.Run(delegate { return Create(password, ""); }); }
     public Task RestoreAsync(string password, string seed) { return Task.Run(delegate { Import(password, seed); }); }
 
     public Task OpenAsync(string password) { return Task.Run(delegate { UnlockPassword(password); }); }

@@ -38,11 +38,12 @@ public partial class PmcDashboard
 
     void Change(bool online)
     {
+        PmcWalletOverview overview = online ? wallet.Overview : null;
         walletSynced = online;
-        confirmedSpendable = online && wallet.Overview != null ? (decimal?)wallet.Overview.Confirmed : null;
-        confirmedInputs = online && wallet.Overview != null ? Math.Max(1, wallet.Overview.Inputs) : 1;
+        confirmedSpendable = overview == null ? (decimal?)null : overview.Confirmed;
+        confirmedInputs = overview == null ? 1 : Math.Max(1, overview.Inputs);
         walletSync.Text = online ? "Local wallet open" : "Local wallet closed";
-        if (online && wallet.Overview != null) SetWalletDisplayBalance(wallet.Overview.Balance);
+        if (overview != null) SetWalletDisplayBalance(overview.Balance);
         lastWalletRead = DateTime.UtcNow;
         UpdateSendControls();
     }

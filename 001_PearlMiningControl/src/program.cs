@@ -545,9 +545,10 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
                 sendFee.Value = feeRates[selectedFee];
                 if (selectedFraction > 0) ChooseAmount(selectedFraction);
             }
+            feeEstimateCaption.Text = fees.Estimated ? "About 45 minutes · live fee estimate unavailable" : "Network estimate: about 45 minutes";
             if (fees.Estimated) { walletMessage.Text = fees.Warning; walletMessage.ForeColor = Color.FromArgb(125, 75, 12); }
         }
-        catch (Exception ex) { walletMessage.Text = ex.Message; }
+        catch (Exception ex) { walletMessage.Text = ex.Message; feeEstimateCaption.Text = "About 45 minutes · live fee estimate unavailable"; }
         finally { UpdateSendControls(); }
     }
     void RefreshReceiveQr()

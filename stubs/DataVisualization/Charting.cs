@@ -1,6 +1,7 @@
 // Stand-in for System.Windows.Forms.DataVisualization.Charting, whose Mono build is not implemented
 // (adding a chart area throws NotImplementedException). Only the members Belterel calls; a plain renderer
-// that draws titles, line series on a time axis, a doughnut, the legend and text annotations.
+// that draws titles, line series on a time axis, a doughnut, the legend and text annotations, and redraws
+// when points, annotation visibility or axis bounds change.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -31,7 +32,9 @@ namespace System.Windows.Forms.DataVisualization.Charting
         public readonly LabelStyle LabelStyle = new LabelStyle();
         public readonly Grid MajorGrid = new Grid();
         public string Title = "";
-        public double Minimum = double.NaN, Maximum = double.NaN;
+        private double minimum = double.NaN, maximum = double.NaN;
+        public double Minimum { get { return minimum; } set { minimum = value; Chart.Touch(); } }
+        public double Maximum { get { return maximum; } set { maximum = value; Chart.Touch(); } }
         public AxisEnabled Enabled = AxisEnabled.Auto;
         public bool IsLabelAutoFit = true;
         public int LabelAutoFitMinFontSize = 6, LabelAutoFitMaxFontSize = 10;
@@ -64,6 +67,8 @@ namespace System.Windows.Forms.DataVisualization.Charting
             if (x is string) { point.AxisLabel = (string)x; point.XValue = Count + 1; } else point.XValue = Convert.ToDouble(x);
             Add(point); return Count - 1;
         }
+        protected override void InsertItem(int index, DataPoint item) { base.InsertItem(index, item); Chart.Touch(); }
+        protected override void ClearItems() { base.ClearItems(); Chart.Touch(); }
     }
 
     public class EmptyPointStyle { public Color Color; }
@@ -98,7 +103,8 @@ namespace System.Windows.Forms.DataVisualization.Charting
         public Color ForeColor = Color.Black;
         public Font Font;
         public ContentAlignment Alignment;
-        public bool Visible = true;
+        private bool visible = true;
+        public bool Visible { get { return visible; } set { visible = value; Chart.Touch(); } }
     }
 
     public class Chart : Control
@@ -109,7 +115,12 @@ namespace System.Windows.Forms.DataVisualization.Charting
         public readonly Collection<Legend> Legends = new Collection<Legend>();
         public readonly NamedCollection<TextAnnotation> Annotations = new NamedCollection<TextAnnotation>(x => x.Name);
 
-        public Chart() { SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true); }
+        private static event EventHandler Changed;
+        internal static void Touch() { if (Changed != null) Changed(null, EventArgs.Empty); }
+
+        public Chart() { SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true); Changed += Redraw; }
+        private void Redraw(object sender, EventArgs e) { Invalidate(); }
+        protected override void Dispose(bool disposing) { Changed -= Redraw; base.Dispose(disposing); }
 
         protected override void OnPaint(PaintEventArgs e)
         {

@@ -4,6 +4,9 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
@@ -55,6 +58,14 @@ public class WalletTests
         Dashboard.Wait(() => !dashboard.Get<bool>("unlockBusy") && !dashboard.Get<bool>("walletBusy"));
     }
 
+    // Sends the explorer's requests to a listener on this machine.
+    sealed class Explorer : IWebRequestCreate
+    {
+        public static readonly int Port = FreePort();
+        static int FreePort() { var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); return port; }
+        public WebRequest Create(Uri uri) { return WebRequest.CreateDefault(new Uri("http://127.0.0.1:" + Port + uri.PathAndQuery)); }
+    }
+
     static string Address(Dashboard dashboard) { return dashboard.Get<TextBox>("receiveAddress").Text; }
 
     static void Opened(Dashboard dashboard)
@@ -100,14 +111,23 @@ public class WalletTests
             Assert.Equal("The wallet password is incorrect.", dashboard.Get<Label>("walletLockFeedback").Text);
             Unlock(dashboard, Password);
             Assert.True(Dashboard.Wait(() => Address(dashboard).StartsWith("prl1")));
-            string txid = Credit(Address(dashboard), "12.5");
-            dashboard.Call("ReadLocalHistory");
-            Assert.True(Dashboard.Wait(() => dashboard.Get<DataGridView>("walletHistory").Rows.Count == 1));
-            Assert.Equal("12.5 PRL", dashboard.Get<Label>("walletBalance").Text);
-            Assert.Equal(txid, dashboard.Get<DataGridView>("walletHistory").Rows[0].Cells[3].Value);
+            var txids = new[] { Credit(Address(dashboard), "12.5"), Credit(Address(dashboard), "2.5") };
+            var history = dashboard.Get<DataGridView>("walletHistory");
+            dashboard.Click(dashboard.Pages["Wallet"], "View activity →");
+            Assert.True(Dashboard.Wait(() => history.Rows.Count == 2));
+            Assert.Equal("15 PRL", dashboard.Get<Label>("walletBalance").Text);
+            Assert.Equal(txids.OrderBy(t => t), history.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[3].Value).OrderBy(t => t));
             Assert.Equal(Address(dashboard), PmcQrTools.Decode((Bitmap)dashboard.Get<PictureBox>("receiveQr").Image));
             dashboard.Call("LockLocalWallet");
             Assert.True(Dashboard.Wait(() => dashboard.Get<Label>("walletBalance").Text == "Unlock required"));
+            // A watched address: the explorer (here a local listener) gives its balance.
+            var listener = new HttpListener(); int port = Explorer.Port; listener.Prefixes.Add("http://127.0.0.1:" + port + "/"); listener.Start();
+            System.Threading.Tasks.Task.Run(() => { while (true) { var context = listener.GetContext(); byte[] body = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath.EndsWith("/balances") ? "{\"data\":{\"balance\":250000000}}" : "{\"data\":[]}"); context.Response.OutputStream.Write(body, 0, body.Length); context.Response.Close(); } });
+            WebRequest.RegisterPrefix("https://explorer.pearlresearch.ai/", new Explorer());
+            dashboard.Get<TextBox>("receiveAddress").Text = "prl1qwatchedaddress0000000000000000001";
+            dashboard.Call("ReadExplorerHistory");
+            Assert.True(Dashboard.Wait(() => dashboard.Get<Label>("walletBalance").Text == "2.5 PRL"));
+            listener.Close();
         }
     }
 
@@ -121,6 +141,7 @@ public class WalletTests
             dashboard.Call("ShowWalletView", "Send");
             dashboard.Call("ReadLocalHistory");
             Assert.True(Dashboard.Wait(() => dashboard.Get<decimal?>("confirmedSpendable") == 10));
+            Assert.True(Dashboard.Wait(() => dashboard.Get<Label>("feeEstimateCaption").Text.Contains("45 minutes")));
             dashboard.Call("ChooseAmount", 0.5m);
             Assert.Equal(PmcSendPreferences.Fraction(PmcSendPreferences.Spendable(10, dashboard.Get<NumericUpDown>("sendFee").Value, 1), 0.5m), dashboard.Get<NumericUpDown>("sendAmount").Value);
             const string recipient = "prl1qrecipient00000000000000000000000001";
@@ -173,12 +194,17 @@ public class WalletTests
             dashboard.Click("Wallet");
             Assert.True(dashboard.Get<Panel>("walletLockOverlay").Visible);
             Unlock(dashboard, "123456");
+            Assert.Equal("Enter the wallet password again after restarting Windows.", dashboard.Get<Label>("walletLockFeedback").Text);
+            dashboard.Call("ChooseUnlock", true);
+            Unlock(dashboard, Password);
             Assert.Equal("Wallet", dashboard.VisiblePage);
+            Assert.True(pin.HasWalletSession);
             dashboard.Call("LockLocalWallet");
             Assert.True(Dashboard.Wait(() => !dashboard.Get<PmcWalletEngine>("wallet").Running));
-            Dashboard.Answer<WalletOpenDialog>(form => { Control<TextBox>(form).Text = Password; return Press(form, "Open wallet"); });
-            dashboard.Call("OpenLocalWallet");
-            Assert.True(Dashboard.Wait(() => pin.HasWalletSession));
+            dashboard.Call("LockAppNow");
+            Assert.True(dashboard.Get<Panel>("walletLockOverlay").Visible);
+            Unlock(dashboard, "123456");
+            Assert.True(Dashboard.Wait(() => Address(dashboard).StartsWith("prl1") && dashboard.Get<PmcWalletEngine>("wallet").Running));
             Dashboard.Answer<PmcAccessDialog>(form => { Control<TextBox>(form).Text = "123456"; return Press(form, "Continue"); });
             dashboard.Click("Settings");
             dashboard.Click(dashboard.Pages["Settings"], "App lock");

@@ -139,7 +139,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame {
         PmcSettingsTile tile = new PmcSettingsTile("Email support","support@helpdesk.example");
         tile.Bounds = new Rectangle(0,90,920,140);
         tile.Anchor = AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right;
-        tile.Click += delegate { Process.Start(new ProcessStartInfo("mailto:support@helpdesk.example") { UseShellExecute=true }); };
+        tile.Click += delegate { OpenLink("mailto:support@helpdesk.example"); };
         p.Controls.Add(tile); }
     private void BuildDiagnostics() { Panel p=NewPage("Diagnostics"); Label h=Label("Diagnostics",20,Ink); h.SetBounds(0,8,900,40); p.Controls.Add(h); Label n=Label("Raw KRig output is available here when you need to troubleshoot. It is not used as the dashboard.",10,Muted); n.SetBounds(0,60,900,50); p.Controls.Add(n); diagnostics.SetBounds(0,128,935,570);
     diagnostics.Anchor=AnchorStyles.Top|AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right;

@@ -84,7 +84,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
     private void OpenKryptexSettings()
     {
         if(!ValidWatchAddress(PayoutAddress)){ payoutFeedback.Text="Save a valid payout address first."; return; }
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://pool.kryptex.com/prl/miner/settings/"+Uri.EscapeDataString(PayoutAddress)){UseShellExecute=true});
+        OpenLink("https://pool.kryptex.com/prl/miner/settings/"+Uri.EscapeDataString(PayoutAddress));
     }
 
     private void BuildAppAccess()
@@ -218,7 +218,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
             new PmcPoolOption("F2Pool · account setup required","","https://www.f2pool.com/coin/pearl","Requires pool-account configuration rather than this wallet-address login. Not selectable as a working preset in this build.") });
         for(int index=poolChoice.Items.Count-1;index>0;index--) if(string.IsNullOrEmpty(((PmcPoolOption)poolChoice.Items[index]).Endpoint)) poolChoice.Items.RemoveAt(index);
         page.Controls.Add(poolChoice);
-        Button open=Button("Pool website ↗",Color.White,Green);open.SetBounds(670,304,230,38);open.Anchor=AnchorStyles.Top|AnchorStyles.Right;open.Click+=delegate{ PmcPoolOption selected=poolChoice.SelectedItem as PmcPoolOption; if(selected!=null && selected.Website!="") System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(selected.Website){UseShellExecute=true}); };page.Controls.Add(open);
+        Button open=Button("Pool website ↗",Color.White,Green);open.SetBounds(670,304,230,38);open.Anchor=AnchorStyles.Top|AnchorStyles.Right;open.Click+=delegate{ PmcPoolOption selected=poolChoice.SelectedItem as PmcPoolOption; if(selected!=null && selected.Website!="") OpenLink(selected.Website); };page.Controls.Add(open);
         poolChoiceNote=PageText(page,"",0,356,900,88,10);poolChoiceNote.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right;
         poolChoice.SelectedIndexChanged+=delegate{ PmcPoolOption selected=poolChoice.SelectedItem as PmcPoolOption; if(selected==null)return; poolChoiceNote.Text=selected.Note+"\nOnly Kryptex currently has in-app pool balance/worker data. Selecting a preset does not start mining."; if(selected.Endpoint!="")pool.Text=selected.Endpoint; };
         int match=0;

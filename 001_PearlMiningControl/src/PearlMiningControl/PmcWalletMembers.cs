@@ -103,11 +103,18 @@ public partial class PmcDashboard
         return reply.ContainsKey("data") ? reply["data"] : null;
     }
 
+    // Mono on Linux no longer opens addresses through the shell; the desktop's xdg-open does.
+    static void OpenLink(string address)
+    {
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(address) { UseShellExecute = true });
+        else System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + address + "\"") { UseShellExecute = false });
+    }
+
     static string BalanceText(object balance)
     {
         var data = balance as Dictionary<string, object>;
         if (data == null || !data.ContainsKey("balance")) return "Explorer balance unavailable.";
-        return "Explorer balance: " + Atoms(data["balance"]).ToString("0.########", CultureInfo.InvariantCulture) + " PRL";
+        return Prl(Atoms(data["balance"]));
     }
 
     static string EntryAge(object value)

@@ -238,10 +238,10 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame {
         unlockBusy=true;walletUnlockButton.Enabled=walletPinInput.Enabled=false;
         try{
             bool pinUnlocked=!passwordUnlock&&await Task.Run(delegate{return appPin!=null&&appPin.Enabled&&appPin.Verify(walletPinInput.Text);});
-            if(pinUnlocked){SetAppUnlocked(true);walletLockOverlay.Dispose();return;}
+            if(pinUnlocked){if(LocalWallet().Exists)await Task.Run(delegate{LocalWallet().UnlockPassword(appPin.WalletPasswordAfterPin(walletPinInput.Text));});SetAppUnlocked(true);return;}
             if(passwordUnlock||appPin==null||!appPin.Enabled){
                 await Task.Run(delegate{LocalWallet().UnlockPassword(walletPinInput.Text);appPin.RememberWallet(walletPinInput.Text);});
-                SetAppUnlocked(true);walletLockOverlay.Dispose();
+                SetAppUnlocked(true);
             } else walletLockFeedback.Text="The PIN did not match. Try the wallet password if you do not remember it.";
         } catch(Exception ex){walletLockFeedback.Text=FriendlyWalletError(ex);}
         finally{unlockBusy=false;walletPinInput.Text="";walletUnlockButton.Enabled=walletPinInput.Enabled=true;walletPinInput.Focus();}

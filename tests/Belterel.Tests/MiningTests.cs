@@ -159,6 +159,13 @@ public class MiningTests
             dashboard.Click(dashboard.Pages["Game priority"], "Scan");
             dashboard.Click(dashboard.Pages["Game priority"], "Exclude selected location");
             Assert.Contains(Path.Combine(library, "Space Game"), dashboard.Get<ListBox>("excludeGames").Items.Cast<string>());
+            // A removed folder-name exclusion stays removed after Save.
+            dashboard.Get<MiningProfileStore>("profileStore").Profiles[0].ExcludeFolderNames = new List<string> { "Old Game" };
+            dashboard.Call("LoadProfileEditor", 0);
+            dashboard.Get<ListBox>("excludeGames").Items.Remove("Old Game");
+            dashboard.Call("SaveProfileEditor");
+            dashboard.Call("LoadProfileEditor", 0);
+            Assert.DoesNotContain("Old Game", dashboard.Get<ListBox>("excludeGames").Items.Cast<string>());
         }
     }
 

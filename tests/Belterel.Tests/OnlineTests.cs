@@ -46,9 +46,11 @@ public class OnlineTests
         KryptexPayoutClient.Transport = kryptex.Send;
         using (var dashboard = Miner())
         {
-            ((PmcWalletEngine)dashboard.Call("LocalWallet")).Create("correct horse battery", "");
+            dashboard.Get<ComboBox>("walletNetwork").SelectedIndex = 1;
             dashboard.Call("RefreshPayoutSettings");
             Assert.True(Dashboard.Wait(() => dashboard.Get<Label>("payoutLimits").Text.StartsWith("Minimum 0.5 PRL · maximum 1000 PRL")));
+            dashboard.Get<ComboBox>("walletNetwork").SelectedIndex = 0;
+            ((PmcWalletEngine)dashboard.Call("LocalWallet")).Create("correct horse battery", "");
             dashboard.Get<NumericUpDown>("payoutAmount").Text = "2.5";
             dashboard.Get<TextBox>("payoutIp").Text = "300.1.1.1";
             dashboard.Call("SavePayoutThreshold");
@@ -115,6 +117,10 @@ public class OnlineTests
             int before = calls;
             Assert.Equal(0.5m, dashboard.Get<PmcMarketClient>("marketClient").Quote("GBP", 60, false).Price);
             Assert.Equal(before, calls);
+            dashboard.Get<Dictionary<string, object>>("settings")["DisplayCurrency"] = "USD";
+            dashboard.Set("marketClient", new PmcMarketClient((url, key) => { throw new IOException("CoinMarketCap is unavailable."); }, Path.Combine(dashboard.Root, "key.bin"), Path.Combine(dashboard.Root, "quote.json")));
+            dashboard.Call("RequestMarketPrice", true);
+            Assert.True(Dashboard.Wait(() => dashboard.Get<Label>("walletFiat").Text == "Cached USD estimate unavailable"));
         }
     }
 

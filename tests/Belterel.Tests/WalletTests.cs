@@ -111,12 +111,13 @@ public class WalletTests
             Assert.Equal("The wallet password is incorrect.", dashboard.Get<Label>("walletLockFeedback").Text);
             Unlock(dashboard, Password);
             Assert.True(Dashboard.Wait(() => Address(dashboard).StartsWith("prl1")));
+            for (int i = 0; i < 8; i++) Credit("prl1qsomeoneelse000000000000000000000001", "1");
             var txids = new[] { Credit(Address(dashboard), "12.5"), Credit(Address(dashboard), "2.5") };
             var history = dashboard.Get<DataGridView>("walletHistory");
             dashboard.Click(dashboard.Pages["Wallet"], "View activity →");
             Assert.True(Dashboard.Wait(() => history.Rows.Count == 2));
             Assert.Equal("15 PRL", dashboard.Get<Label>("walletBalance").Text);
-            Assert.Equal(txids.OrderBy(t => t), history.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[3].Value).OrderBy(t => t));
+            Assert.Equal(txids.Reverse(), history.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[3].Value));
             Assert.Equal(Address(dashboard), PmcQrTools.Decode((Bitmap)dashboard.Get<PictureBox>("receiveQr").Image));
             dashboard.Call("LockLocalWallet");
             Assert.True(Dashboard.Wait(() => dashboard.Get<Label>("walletBalance").Text == "Unlock required"));

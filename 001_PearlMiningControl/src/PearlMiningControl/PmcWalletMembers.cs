@@ -135,7 +135,7 @@ public partial class PmcDashboard
 
     void LoadWalletInbox()
     {
-        walletEntries.Sort((a, b) => string.CompareOrdinal(b.SortKey, a.SortKey));
+        walletEntries.Sort((a, b) => { long x, y; long.TryParse(a.Block, out x); long.TryParse(b.Block, out y); return x != y ? y.CompareTo(x) : string.CompareOrdinal(b.SortKey, a.SortKey); });
         walletHistory.Rows.Clear();
         foreach (WalletEntry entry in walletEntries) walletHistory.Rows.Add(entry.DateText, entry.Amount, entry.Status, entry.Txid, "View");
         activityPage = 0;

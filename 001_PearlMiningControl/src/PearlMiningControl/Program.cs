@@ -36,7 +36,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
         string network = WalletNetworkName;
         Action connect = null;
         PmcWalletEngine engine = new PmcWalletEngine(root, directory, network);
-        try { if (connect == null) connect = delegate { engine.Connect(WalletDatFile); }; await Task.Run(connect); }
+        try { if (connect == null) connect = delegate { engine.Connect(Path.Combine(directory, network, "wallet.db")); }; await Task.Run(connect); }
         finally { engine.Dispose(); }
     }
     private async Task RemoveWalletEntryAsync(PmcWalletEntry entry)
@@ -78,7 +78,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
             marketState=await Task.Run(work);
             RenderWalletPrice(); RenderPoolProgress(); RefreshCostCards();
         }
-        catch { walletFiat.Text="Cached GBP estimate unavailable"; }
+        catch { walletFiat.Text="Cached "+DisplayCurrency+" estimate unavailable"; }
         finally { marketBusy=false; }
     }
     private async Task ChangeWalletPasswordAsync(string oldPassword, string newPassword)

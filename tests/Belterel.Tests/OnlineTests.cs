@@ -63,6 +63,20 @@ public class OnlineTests
             Dashboard.Answer<PmcAccessDialog>(form => { Dashboard.All(form).OfType<TextBox>().First().Text = "correct horse battery"; Dashboard.All(form).OfType<Button>().First(b => b.Text == "Continue").PerformClick(); return true; });
             dashboard.Call("SavePayoutThreshold");
             Assert.True(Dashboard.Wait(() => kryptex.Threshold == 2.5m));
+            // With a decimal comma, as the amount field shows it in such a Windows language.
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                dashboard.Call("RefreshPayoutSettings");
+                Assert.True(Dashboard.Wait(() => dashboard.Get<Button>("payoutApply").Enabled && dashboard.Get<NumericUpDown>("payoutAmount").Value == 2.5m));
+                dashboard.Get<NumericUpDown>("payoutAmount").Value = 3.5m;
+                dashboard.Get<TextBox>("payoutIp").Text = kryptex.Ip;
+                Dashboard.Answer<PmcAccessDialog>(form => { Dashboard.All(form).OfType<TextBox>().First().Text = "correct horse battery"; Dashboard.All(form).OfType<Button>().First(b => b.Text == "Continue").PerformClick(); return true; });
+                dashboard.Call("SavePayoutThreshold");
+                Assert.True(Dashboard.Wait(() => kryptex.Threshold == 3.5m), dashboard.Get<Label>("payoutFeedback").Text);
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
         }
         KryptexPayoutClient.Transport = null;
     }

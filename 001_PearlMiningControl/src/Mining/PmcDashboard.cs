@@ -54,7 +54,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
         string address=PayoutAddress, host=new Uri(S(settings,"PoolUrl")).Host;
         try{ PmcKryptexPayout settings=await KryptexPayoutClient.LoadAsync(address,host);
             if(payoutRefresh.IsDisposed || address!=PayoutAddress) return;
-            payoutAccount=settings; payoutAmount.Text=settings.Limit.ToString("0.########",System.Globalization.CultureInfo.InvariantCulture); payoutIp.Text=settings.IpAddress;
+            payoutAccount=settings; payoutAmount.Text=settings.Limit.ToString("0.########",System.Globalization.CultureInfo.CurrentCulture); payoutIp.Text=settings.IpAddress;
             payoutLimits.Text="Minimum "+settings.Minimum.ToString("0.########")+" PRL · maximum "+settings.Maximum.ToString("0.########")+" PRL · step "+settings.Step.ToString("0.########")+" PRL";
             payoutApply.Enabled=true;
         }catch(Exception ex){ if(!payoutRefresh.IsDisposed) payoutLimits.Text="Could not load Kryptex settings: "+ex.Message; }
@@ -66,10 +66,10 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
         string ip=payoutIp.Text.Trim(); System.Net.IPAddress parsed;
         if(!System.Net.IPAddress.TryParse(ip,out parsed) || parsed.AddressFamily!=System.Net.Sockets.AddressFamily.InterNetwork){ payoutFeedback.Text="Enter a valid public IPv4 address."; return; }
         double requested;
-        if(!double.TryParse(payoutAmount.Text,System.Globalization.NumberStyles.AllowDecimalPoint,System.Globalization.CultureInfo.InvariantCulture,out requested)){ payoutFeedback.Text="Enter a valid payout amount."; return; }
+        if(!double.TryParse(payoutAmount.Text,System.Globalization.NumberStyles.AllowDecimalPoint,System.Globalization.CultureInfo.CurrentCulture,out requested)){ payoutFeedback.Text="Enter a valid payout amount."; return; }
         double rounded=Math.Round(requested/payoutAccount.Step)*payoutAccount.Step;
         if(rounded<payoutAccount.Minimum || rounded>payoutAccount.Maximum){ payoutFeedback.Text="The amount must be "+payoutAccount.Minimum.ToString("0.########")+"–"+payoutAccount.Maximum.ToString("0.########")+" PRL."; return; }
-        double current=double.Parse(payoutAccount.Limit.ToString("0.########"),System.Globalization.CultureInfo.InvariantCulture);
+        double current=double.Parse(payoutAccount.Limit.ToString("0.########",System.Globalization.CultureInfo.InvariantCulture),System.Globalization.CultureInfo.InvariantCulture);
         if(Math.Abs(rounded-current)<=0.000001 && ip==payoutAccount.IpAddress){ payoutFeedback.Text="These settings are already saved."; return; }
         string secret=RequireWalletPassword("Kryptex uses an authenticated GetTask request to change settings.");
         if(secret==null){ payoutFeedback.Text="Payout settings were not changed."; return; }

@@ -48,7 +48,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
     }
     private async void RefreshPayoutSettings()
     {
-        if(!System.Text.RegularExpressions.Regex.IsMatch(PayoutAddress,"^prl1[a-z0-9]+$")){ miningAddress.Text=PayoutAddress; payoutLimits.Text="Save your Pearl payout address to load pool limits."; payoutFeedback.Text=""; return; }
+        if(!ValidWatchAddress(PayoutAddress,"mainnet")){ miningAddress.Text=PayoutAddress; payoutLimits.Text="Save your Pearl payout address to load pool limits."; payoutFeedback.Text=""; return; }
         if(!KryptexConfigured()){ payoutLimits.Text="Automatic payout settings are currently available for Kryptex."; payoutFeedback.Text=""; return; }
         payoutRefresh.Enabled=false; payoutApply.Enabled=false; payoutLimits.Text="Loading Kryptex limits…"; payoutFeedback.Text="";
         string address=PayoutAddress, host=new Uri(S(settings,"PoolUrl")).Host;
@@ -62,7 +62,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
     }
     private async void SavePayoutThreshold()
     {
-        if(payoutAccount==null || !System.Text.RegularExpressions.Regex.IsMatch(PayoutAddress,"^prl1[a-z0-9]+$")){ payoutFeedback.Text="Refresh your Kryptex payout limits first."; return; }
+        if(payoutAccount==null || !ValidWatchAddress(PayoutAddress,"mainnet")){ payoutFeedback.Text="Refresh your Kryptex payout limits first."; return; }
         string ip=payoutIp.Text.Trim(); System.Net.IPAddress parsed;
         if(!System.Net.IPAddress.TryParse(ip,out parsed) || parsed.AddressFamily!=System.Net.Sockets.AddressFamily.InterNetwork){ payoutFeedback.Text="Enter a valid public IPv4 address."; return; }
         double requested;
@@ -83,7 +83,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
     }
     private void OpenKryptexSettings()
     {
-        if(!System.Text.RegularExpressions.Regex.IsMatch(PayoutAddress,"^prl1[a-z0-9]+$")){ payoutFeedback.Text="Save a valid payout address first."; return; }
+        if(!ValidWatchAddress(PayoutAddress,"mainnet")){ payoutFeedback.Text="Save a valid payout address first."; return; }
         OpenLink("https://pool.kryptex.com/prl/miner/settings/"+Uri.EscapeDataString(PayoutAddress));
     }
 

@@ -22,7 +22,6 @@ public partial class PmcDashboard
     private PmcKryptexPayout payoutAccount;
 
     string BitcoinApi { get { return WalletNetworkName == "mainnet" ? "https://blockbook.pearlresearch.ai/" : "https://blockbook.testnet.pearlresearch.ai/"; } }
-    string WalletDatFile { get { return Path.Combine(SelectedWalletRoot, WalletNetworkName, "wallet.db"); } }
     string NetworkDisplayName { get { return WalletNetworkName == "mainnet" ? "Pearl Mainnet" : "Pearl Testnet 2"; } }
     bool Online { get { return wallet != null && wallet.Running; } }
     bool ShieldBalances { get { return WalletPrivacyLocked; } }

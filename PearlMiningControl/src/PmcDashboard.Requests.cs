@@ -38,7 +38,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
    payoutFeedback.Text = "Saved and verified by Kryptex."; payoutIp.Clear(); payoutSettings.Threshold = amount;
    poolClient = new PmcPoolClient(null); lastPoolTick = DateTime.MinValue; RequestPoolProgress();
   }
-  finally{ ip=null; payoutSettingsBusy=false; payoutApply.Enabled=payoutSettings!=null; }
+  finally{ payoutSettingsBusy=false; payoutApply.Enabled=payoutSettings!=null; }
   }
   catch(Exception ex){ payoutFeedback.Text=ex.Message; }
  }

@@ -21,7 +21,7 @@ partial class PmcDashboard
         notes["power"].Text = S(state, "PowerPercent") == "" ? "GPU only · waiting for controller" : "Limit " + S(state, "PowerPercent") + "% · GPU only";
         values["core"].Text = fresh ? F(N(telemetry, "TemperatureC"), "0") + " °C" : "— °C";
         notes["core"].Text = "Memory " + (mineFresh ? F(N(state, "MemoryTemperatureC"), "0") : "—") + " °C";
-        values["efficiency"].Text = mining && mineFresh != false ? F(N(state, "EfficiencyGH"), "0") + " GH/W" : "— GH/W";
+        values["efficiency"].Text = mining && mineFresh ? F(N(state, "EfficiencyGH"), "0") + " GH/W" : "— GH/W";
         notes["efficiency"].Text = "Reported by KRig";
         values["shares"].Text = F(N(state, "Accepted"), "0"); notes["shares"].Text = "Stale " + F(N(state, "Stale"), "0") + " · rejected " + F(N(state, "Rejected"), "0") + " · current run";
         values["util"].Text = fresh ? F(N(telemetry, "UtilizationPercent"), "0") + "%" : "—%"; notes["util"].Text = "Core " + F(N(telemetry, "CoreMHz"), "0") + " MHz";

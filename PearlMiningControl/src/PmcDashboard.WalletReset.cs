@@ -34,9 +34,8 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
         if (unlockedLocalWallet) { await Task.Run(delegate { wallet.Call("walletlock"); }); return; }
         string directory = PmcWalletCatalog.EntryDirectory(entry, WalletNetworkName);
         string network = WalletNetworkName;
-        Action connect = null;
         PmcWalletEngine engine = new PmcWalletEngine(root, directory, network);
-        try { if (connect == null) connect = delegate { engine.Connect(Path.Combine(directory, network, "wallet.db")); }; await Task.Run(connect); }
+        try { await Task.Run(delegate { engine.Connect(Path.Combine(directory, network, "wallet.db")); }); }
         finally { engine.Dispose(); }
     }
     private async Task RemoveWalletEntryAsync(PmcWalletEntry entry)
@@ -179,7 +178,7 @@ public sealed class PmcBugButton : Button
         var g=e.Graphics; g.SmoothingMode=SmoothingMode.AntiAlias; g.Clear(Parent.BackColor);
         float s=Math.Min(Width,Height)/36f; g.TranslateTransform((Width-36*s)/2,(Height-36*s)/2); g.ScaleTransform(s,s);
         using(var fill=new SolidBrush(Focused?Color.FromArgb(195,231,209):Color.White)) g.FillEllipse(fill,1,1,34,34);
-        using(var pen=new Pen(Color.FromArgb(0,116,74),1.7f)){
+        using(var pen=new Pen(PmcStyle.Green,1.7f)){
             g.DrawEllipse(pen,12,12,12,15); g.DrawArc(pen,14,8,8,8,180,180); g.DrawLine(pen,18,13,18,26);
             for(int y=15;y<=23;y+=4){g.DrawLine(pen,12,y,8,y-2);g.DrawLine(pen,24,y,28,y-2);}
             g.DrawLine(pen,15,9,12,6);g.DrawLine(pen,21,9,24,6);

@@ -1,6 +1,4 @@
 using System;
-using VDColor = System.Drawing.Color;
-using VDFont = System.Drawing.Font;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;

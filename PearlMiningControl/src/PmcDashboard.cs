@@ -35,7 +35,7 @@ public partial class PmcDashboard : Form {
         Dictionary<string, object> telemetry = D(state, "Telemetry");
         if (!measured && live && S(state, "Status") == "Mining") {
             double? currentDraw = N(telemetry, "PowerW");
-            if (currentDraw.HasValue) livePower = N(telemetry, "PowerW");
+            if (currentDraw.HasValue) livePower = currentDraw;
         }
         double day = RecordedKwh(history, DateTime.UtcNow.AddHours(-24), DateTime.UtcNow, measuredPower);
         decimal rate = (decimal)(N(settings, "ElectricityPerKwh") ?? 0);
@@ -156,7 +156,7 @@ public partial class PmcDashboard : Form {
         BuildSettingsHub();
         BuildWalletLockScreen();
         SimplifyMenus();
-        BuildUsability080();
+        BuildPriceApiWalletsAndRecipients();
         ShowPage("Overview");
         StyleAllPages();
         updatePoolFieldVisibility();

@@ -11,7 +11,7 @@ public sealed class WalletSetupDialog : Form
         Text=restore ? "Restore Pearl wallet" : "Create Pearl wallet"; ClientSize=new Size(650,390);
         FormBorderStyle=FormBorderStyle.FixedDialog; MaximizeBox=false; MinimizeBox=false; StartPosition=FormStartPosition.CenterParent;
         Font=PmcTypography.Make(10);
-        BackColor=Color.FromArgb(245,248,246);
+        BackColor=PmcStyle.Paper;
         Controls.Add(new Label{Text=restore ? "Enter your recovery phrase or hex seed locally. Existing wallet files are not read or modified." : "Create a separate local Pearl wallet. You will need to record its recovery phrase.", Bounds=new Rectangle(24,22,600,60)});
         var seedLabel=new Label{Text="Recovery phrase / hex seed", Bounds=new Rectangle(24,93,600,24), Visible=restore}; Controls.Add(seedLabel);
         seed.SetBounds(24,121,600,29); seed.UseSystemPasswordChar=true; seed.Visible=restore; Controls.Add(seed);
@@ -65,7 +65,7 @@ public static class WalletDialogTheme
     public static void Apply(Form form)
     {
         PmcDpi.Dialog(form);
-        form.BackColor=Color.FromArgb(245,248,246); form.ForeColor=Color.FromArgb(17,29,25);
+        form.BackColor=PmcStyle.Paper; form.ForeColor=PmcStyle.Ink;
         foreach(Control child in form.Controls){ var button=child as Button; if(button!=null){ button.FlatStyle=FlatStyle.Flat; button.FlatAppearance.BorderSize=0; button.BackColor=PmcStyle.Green; button.ForeColor=Color.White; button.Font=PmcTypography.Make(10,FontStyle.Bold); } } PmcStyle.Apply(form);
     }
 }

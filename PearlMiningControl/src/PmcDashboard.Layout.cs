@@ -132,9 +132,9 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame {
       Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
     page.Controls.Add(card);
     foreach (Control c in controls) {
-      int left = c.Left, top0 = c.Top;
+      int left = c.Left, originalTop = c.Top;
       page.Controls.Remove(c); card.Controls.Add(c);
-      c.Location = new Point(left + 20, top0 - top + 16);
+      c.Location = new Point(left + 20, originalTop - top + 16);
       if (c.Width > 800) c.Width = Math.Min(c.Width, card.Width - 44);
     }
     card.SendToBack();
@@ -186,7 +186,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame {
 
   string RecipientsPath { get { return Path.Combine(
     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PearlMiningControl", "recipients.bin"); } }
-  void BuildUsability080() {
+  void BuildPriceApiWalletsAndRecipients() {
     BuildPriceApiLocation(); BuildWalletCollection(); BuildRecipientCards();
   }
   void LayoutPowerHeader(Panel page) {

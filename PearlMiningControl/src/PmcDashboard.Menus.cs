@@ -105,7 +105,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame {
             if(c is Button && c.Text=="Save preferences")FitFooter(prices,c,pricingFeedback);
         }
         pages["App lock"].AutoScroll=false;
-        Panel days=pages["Diagnostics"];days.AutoScroll=false;diagnostics.SetBounds(0,76,Math.Max(700,days.ClientSize.Width-12),Math.Max(300,days.ClientSize.Height-90));noScrollMenusReady=true;
+        Panel diagnosticsPage=pages["Diagnostics"];diagnosticsPage.AutoScroll=false;diagnostics.SetBounds(0,76,Math.Max(700,diagnosticsPage.ClientSize.Width-12),Math.Max(300,diagnosticsPage.ClientSize.Height-90));noScrollMenusReady=true;
         Panel overview=pages["Overview"];
         overview.AutoScrollMinSize=Size.Empty;overview.AutoScroll=false;moreDetails.Visible=false;
         CompactWalletMenus();

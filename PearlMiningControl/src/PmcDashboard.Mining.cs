@@ -53,7 +53,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame {
         PmcCard tip=new PmcCard(); tip.Dock=DockStyle.Fill; tip.BackColor=Color.FromArgb(232,246,238); tip.Margin=new Padding(10,0,10,10); tip.Padding=new Padding(18);
         Label tipText=Label("YOUR GPU COMES FIRST\n\nGame / app priority\nProfile GPU limit · 100% idle\nProfile temperature pause\nLocal protection\nManual start only",9,Ink); tipText.Dock=DockStyle.Fill; tip.Controls.Add(tipText);
         charts.Controls.Add(performance,0,0); charts.Controls.Add(thermals,0,1); charts.Controls.Add(shares,1,0); charts.Controls.Add(tip,1,1); p.Controls.Add(charts);
-        Label note2=Label("Charts show mining sessions only: zero while inactive; unknown readings are gaps. GPU watts exclude the rest of the PC.",8,Muted); note2.SetBounds(0,701,930,27); note2.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right; p.Controls.Add(note2);
+        Label chartNote=Label("Charts show mining sessions only: zero while inactive; unknown readings are gaps. GPU watts exclude the rest of the PC.",8,Muted); chartNote.SetBounds(0,701,930,27); chartNote.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right; p.Controls.Add(chartNote);
         BuildPoolProgress(p);
     }
 

@@ -81,13 +81,13 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
         refresh.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         refresh.Click += delegate { RequestPoolProgress(); }; page.Controls.Add(refresh);
         TableLayoutPanel rewards = MetricTable(0, 363, 943, 126, 3); page.Controls.Add(rewards);
-        string[] labels2 = { "Ready at pool", "Pending", "Paid to wallet" };
+        string[] rewardTitles = { "Ready at pool", "Pending", "Paid to wallet" };
         int[] slots = { 0, 1, 3 };
         for (int column = 0; column < slots.Length; column++)
         {
             int i = slots[column];
             PmcCard card = new PmcCard { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 12, 0), Padding = new Padding(18, 12, 16, 12) };
-            Label title = Label(labels2[column], 10, Muted); title.Dock = DockStyle.Top; title.Height = 27;
+            Label title = Label(rewardTitles[column], 10, Muted); title.Dock = DockStyle.Top; title.Height = 27;
             Label amount = Label("—", 21, Ink); amount.Font = PmcTypography.Make(21f, FontStyle.Bold); amount.Dock = DockStyle.Top; amount.Height = 40;
             Label note = Label("Not loaded", 8, Muted); note.Dock = DockStyle.Bottom; note.Height = 31;
             poolValues[i] = amount; poolNotes[i] = note; card.Controls.AddRange(new Control[] { note, amount, title });

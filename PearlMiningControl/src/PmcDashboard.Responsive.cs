@@ -85,7 +85,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
                 image.Save(save.FileName, ImageFormat.Png);
         }
     }
-    void RedesignReceive()
+    void BuildReceiveLayout()
     {
         var page = walletViews["Receive"];
         var oldCard = (Panel)page.Controls[0];
@@ -535,7 +535,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
     {
         try
         {
-            var fees = await PmcFeeEstimator.RecommendAsync(new Uri(BitcoinApi));
+            var fees = await PmcFeeEstimator.RecommendAsync(new Uri(BlockbookRoot));
             feeFetched = DateTime.UtcNow;
             feeNetwork = WalletNetworkName;
             feeRates = fees.Rates;

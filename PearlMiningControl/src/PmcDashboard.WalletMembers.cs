@@ -16,14 +16,12 @@ public sealed class WalletEntry
 public partial class PmcDashboard
 {
     private readonly List<WalletEntry> walletEntries = new List<WalletEntry>();
-    private bool restoreDashboardMenus;
-    private object covertAgreement;
     private Button copyAddressButton, payoutRefresh;
     private PmcKryptexPayout payoutAccount;
 
-    string BitcoinApi { get { return WalletNetworkName == "mainnet" ? "https://blockbook.pearlresearch.ai/" : "https://blockbook.testnet.pearlresearch.ai/"; } }
+    string BlockbookRoot { get { return WalletNetworkName == "mainnet" ? "https://blockbook.pearlresearch.ai/" : "https://blockbook.testnet.pearlresearch.ai/"; } }
     string NetworkDisplayName { get { return WalletNetworkName == "mainnet" ? "Pearl Mainnet" : "Pearl Testnet 2"; } }
-    bool Online { get { return wallet != null && wallet.Running; } }
+    bool WalletOpen { get { return wallet != null && wallet.Running; } }
     bool ShieldBalances { get { return WalletPrivacyLocked; } }
     decimal marketPrice { get { return WalletNetworkName == "mainnet" ? SelectedPearlPrice ?? 0 : 0; } }
     string ShowFiat { get { return "Pearl price"; } }
@@ -35,7 +33,7 @@ public partial class PmcDashboard
     static string Loading(string text) { return text + "…"; }
     static string Prl(decimal amount) { return amount.ToString("0.########", CultureInfo.InvariantCulture) + " PRL"; }
 
-    void Change(bool online)
+    void ShowWalletState(bool online)
     {
         PmcWalletOverview overview = online ? wallet.Overview : null;
         walletSynced = online;
@@ -67,7 +65,7 @@ public partial class PmcDashboard
         pinAccessUntil = unlocked ? DateTime.MaxValue : DateTime.MinValue;
         UpdatePinStatus();
         if (unlocked) ShowPage("Wallet");
-        if (Online) WalletWork(() => LoadLocalWalletView(false));
+        if (WalletOpen) WalletWork(() => LoadLocalWalletView(false));
     }
 
     void SyncOrThrow()
@@ -94,7 +92,7 @@ public partial class PmcDashboard
         RunWalletOperation(() => ChangeWalletPasswordAsync(current, replacement));
     }
 
-    async Task<object> Json(string path)
+    async Task<object> ExplorerJson(string path)
     {
         string url = ExplorerRoot + "api/" + path + (path.Contains("?") ? "&" : "?") + NetworkQuery.Substring(1);
         var reply = await Task.Run(delegate { var request = (HttpWebRequest)WebRequest.Create(url); request.AllowAutoRedirect = false; request.Timeout = request.ReadWriteTimeout = 15000; using (var response = request.GetResponse()) return PmcWalletNet.ReadDictionary(response); });

@@ -119,7 +119,7 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
         if (name == "Receive") RefreshReceiveQr();
         if (name == "Wallets") RenderWalletSelector();
         if (name == "Send") RenderRecipientCards();
-        if (name == "Activity" && Online) ReadLocalHistory();
+        if (name == "Activity" && WalletOpen) ReadLocalHistory();
     }
     void AddWalletTile(TableLayoutPanel table, string title, string icon, int column, int row, Action action)
     {

@@ -23,10 +23,10 @@ public partial class PmcDashboard
     string NetworkDisplayName { get { return WalletNetworkName == "mainnet" ? "Pearl Mainnet" : "Pearl Testnet 2"; } }
     bool WalletOpen { get { return wallet != null && wallet.Running; } }
     bool ShieldBalances { get { return WalletPrivacyLocked; } }
-    decimal marketPrice { get { return WalletNetworkName == "mainnet" ? SelectedPearlPrice ?? 0 : 0; } }
-    string ShowFiat { get { return "Pearl price"; } }
-    string WalletSymbol { get { return "in"; } }
-    string FiatCurrency { get { return marketPrice.ToString("0.########", CultureInfo.InvariantCulture); } }
+    decimal MarketPrice { get { return WalletNetworkName == "mainnet" ? SelectedPearlPrice ?? 0 : 0; } }
+    string PriceCaption { get { return "Pearl price"; } }
+    string PriceCaptionJoin { get { return "in"; } }
+    string MarketPriceText { get { return MarketPrice.ToString("0.########", CultureInfo.InvariantCulture); } }
 
     static string Shade(string text) { return "Open to reveal"; }
     static string VisibleAddress(string address) { return (address ?? "").Trim(); }

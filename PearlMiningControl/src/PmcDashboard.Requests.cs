@@ -16,7 +16,6 @@ using System.IO;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 
-using Environment = System.Environment;
 
 public partial class PmcDashboard : Form, IBelterelWindowFrame
 {
@@ -87,8 +86,8 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame
       {
        var buffer=new char[16385]; int count=reader.ReadBlock(buffer,0,buffer.Length);
        if(count>16384) throw new IOException();
-       var response_data = new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(new string(buffer,0,count));
-       decimal rate; if(!decimal.TryParse(Convert.ToString(response_data["result"],CultureInfo.InvariantCulture), NumberStyles.Number, CultureInfo.InvariantCulture, out rate) || rate<0m || rate>0.1m) throw new IOException();
+       var reply = new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(new string(buffer,0,count));
+       decimal rate; if(!decimal.TryParse(Convert.ToString(reply["result"],CultureInfo.InvariantCulture), NumberStyles.Number, CultureInfo.InvariantCulture, out rate) || rate<0m || rate>0.1m) throw new IOException();
        result[i]=Math.Max(0.00001m,rate);
       }
      }

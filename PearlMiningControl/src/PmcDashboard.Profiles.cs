@@ -177,11 +177,12 @@ public partial class PmcDashboard : Form, IBelterelWindowFrame {
         if(resumeTemp.Value>pauseTemp.Value-5) { ProfileFeedback("Resume temperature must be at least 5 °C below pause temperature."); return; }
         int index=profileSlot.SelectedIndex;
         if(index<0) return;
+        List<string> folderNames=new List<string>(profileStore.Profiles[index].ExcludeFolderNames??new List<string>()).FindAll(excludeGames.Items.Contains);
         MiningProfile profile=new MiningProfile {
             Name=string.IsNullOrWhiteSpace(profileName.Text) ? "Profile "+(index+1) : profileName.Text.Trim(),
             GpuPercent=(int)gpuLimit.Value,CpuPercent=(int)cpuLimit.Value,PreventSleep=preventSleep.Checked,KeepDisplayOn=keepDisplay.Checked,DisableScreenSaver=disableSaver.Checked,DisplayMinutes=(int)displayMinutes.Value,SleepMinutes=(int)sleepMinutes.Value,
             PauseTemperature=(int)pauseTemp.Value,ResumeTemperature=(int)resumeTemp.Value,ResumeDelaySeconds=(int)resumeDelay.Value,
-            Priority=Convert.ToString(priorityChoice.SelectedItem),Launchers=SelectedLaunchers(),PauseEntries=Entries(pauseGames),ExcludeEntries=Entries(excludeGames),CustomRoots=Entries(customFolders),ExcludeFolderNames=new List<string>(profileStore.Profiles[index].ExcludeFolderNames??new List<string>()).FindAll(excludeGames.Items.Contains)
+            Priority=Convert.ToString(priorityChoice.SelectedItem),Launchers=SelectedLaunchers(),PauseEntries=Entries(pauseGames),ExcludeEntries=Entries(excludeGames).FindAll(item=>!folderNames.Contains(item)),CustomRoots=Entries(customFolders),ExcludeFolderNames=folderNames
         };
         try { profileStore.Profiles[index]=profile; profileStore.ActiveSlot=index; SaveProfileFile(); LoadProfileEditor(index); if(live) RequestLiveProfile(); else ProfileFeedback("Saved. Ready for your next mining session."); }
         catch(Exception ex) { ProfileFeedback("Could not save profile: "+ex.Message); }

@@ -98,7 +98,7 @@ public sealed class BelterelWelcome : Form, IBelterelWindowFrame
         Controls.Add(body);body.BringToFront();
         Resize+=(s,e)=>Arrange();
         FormClosing += (s, e) => {
-            if (busy || (created && !confirmed)) {
+            if (busy || (created && !confirmed && !restoring)) {
                 e.Cancel = true;
                 if (!busy) MessageBox.Show(this, "Record your recovery phrase and press Continue before leaving this step.", "Back up your wallet");
             }
@@ -169,12 +169,12 @@ public sealed class BelterelWelcome : Form, IBelterelWindowFrame
         if(password.Text.Length<12||password.Text!=repeat.Text){feedback.Text="Use matching passwords of at least 12 characters.";return;}
         if(restoring && string.IsNullOrWhiteSpace(seed.Text)){feedback.Text="Enter your recovery phrase.";return;}
         busy=true;body.Enabled=false;
-        try{recovery=await create(restoring,password.Text,restoring?seed.Text:"");password.Clear();repeat.Clear();if(seed!=null)seed.Clear();created=true;
+        try{if(!(restoring&&created))recovery=await create(restoring,password.Text,restoring?seed.Text:"");created=true;
             if(restoring)
             {
-                await confirmWallet();confirmed=true;Preferences();
+                await confirmWallet();confirmed=true;password.Clear();repeat.Clear();seed.Clear();Preferences();
             }
-            else Backup();}
+            else{password.Clear();repeat.Clear();Backup();}}
         catch(Exception ex){feedback.Text=ex.Message;}finally{busy=false;body.Enabled=true;}
     }
     private void Backup()

@@ -159,13 +159,15 @@ public class MiningTests
             dashboard.Click(dashboard.Pages["Game priority"], "Scan");
             dashboard.Click(dashboard.Pages["Game priority"], "Exclude selected location");
             Assert.Contains(Path.Combine(library, "Space Game"), dashboard.Get<ListBox>("excludeGames").Items.Cast<string>());
-            // A removed folder-name exclusion stays removed after Save.
-            dashboard.Get<MiningProfileStore>("profileStore").Profiles[0].ExcludeFolderNames = new List<string> { "Old Game" };
+            // A removed folder-name exclusion stays removed after Save, and a kept one is not copied into the exclude entries.
+            dashboard.Get<MiningProfileStore>("profileStore").Profiles[0].ExcludeFolderNames = new List<string> { "Old Game", "Kept Game" };
             dashboard.Call("LoadProfileEditor", 0);
             dashboard.Get<ListBox>("excludeGames").Items.Remove("Old Game");
             dashboard.Call("SaveProfileEditor");
             dashboard.Call("LoadProfileEditor", 0);
             Assert.DoesNotContain("Old Game", dashboard.Get<ListBox>("excludeGames").Items.Cast<string>());
+            Assert.Equal(new[] { "Kept Game" }, dashboard.Get<MiningProfileStore>("profileStore").Profiles[0].ExcludeFolderNames);
+            Assert.DoesNotContain("Kept Game", dashboard.Get<MiningProfileStore>("profileStore").Profiles[0].ExcludeEntries);
         }
     }
 

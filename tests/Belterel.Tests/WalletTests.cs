@@ -101,6 +101,26 @@ public class WalletTests
     }
 
     [Fact]
+    public void RecoverRetriesOnlyTheFailedConfirmAndThenGoesOn()
+    {
+        int restores = 0, confirms = 0;
+        using (var welcome = new BelterelWelcome((restore, password, seed) => { restores++; return System.Threading.Tasks.Task.FromResult(""); },
+            () => ++confirms == 1 ? System.Threading.Tasks.Task.FromException(new InvalidOperationException("The wallet was not saved. Try again.")) : System.Threading.Tasks.Task.FromResult(0),
+            (currency, rate, mode) => { }, new[] { "Everyday mining" }, false))
+        {
+            welcome.Show();
+            Press(welcome, "Recover a wallet");
+            var boxes = Dashboard.All(welcome).OfType<TextBox>().ToList();
+            boxes[0].Text = "recovery words"; boxes[1].Text = boxes[2].Text = Password;
+            Press(welcome, "Recover wallet");
+            Assert.True(Dashboard.All(welcome).OfType<Label>().Any(l => l.Text == "The wallet was not saved. Try again."));
+            Press(welcome, "Recover wallet");
+            Assert.True(Press(welcome, "Open Belterel"));
+            Assert.Equal(1, restores);
+        }
+    }
+
+    [Fact]
     public void OpenRefusesAWrongPasswordThenShowsBalanceActivityAndReceiveQr()
     {
         using (var dashboard = new Dashboard())
